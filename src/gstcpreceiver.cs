@@ -38,6 +38,7 @@ namespace ZY_viewer
 		public string sendername;
 		public int receiverport = 20000;
 		public int error;
+		public volatile bool ready;
 		private bool _disposed;
 
 		private int mCommandType;
@@ -295,6 +296,7 @@ namespace ZY_viewer
 			{
 				Console.WriteLine(e.ToString());
 			}
+			this.ready = true;
 
 			while (!_shouldStop)
 			{
