@@ -63,7 +63,7 @@ namespace ZY_viewer
 			offset = offset + 4;
 			this.platform_id = buffer[offset];
 			offset = offset + 1;
-			this.sw_version = (((( buffer[offset  + 2] & 0xff)) << 8) | (buffer[offset + 1] & 0xff));
+			this.sw_version = (((( buffer[offset  + 1] & 0xff)) << 8) | (buffer[offset] & 0xff));
 			offset = offset + 2;
 			this.stb_customer_id = buffer[offset];
 			this.stb_model_id = buffer[offset + 1];

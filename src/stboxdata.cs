@@ -712,7 +712,7 @@ namespace ZY_viewer
                         prog.subtitlelen = Convert.ToInt16(In.ReadLine());
                         prog.desclen = Convert.ToInt16(In.ReadLine());
                         prog.title = In.ReadLine();
-                        prog.desc = In.ReadLine();
+                        prog.desc = gstools.GetString(Convert.FromBase64String(In.ReadLine()));
 
                         epg.Add(prog);
                     }
