@@ -412,7 +412,8 @@ namespace ZY_viewer
                     {
                         tcpanswer = true;
                         waiting = false;
-                        status = "Connected to " + receiverip + ", " + data.programs.Count + " programs.";
+                        if (g.hasbeenscrambled)
+                            status = "Connected to " + receiverip + ".";
                     }
                     if (g.command == CMD_PARENTALLOCK)
                         locks = "Password lock: " + data.PasswordLock + ", installation lock: " + data.InstallationLock +

@@ -20,8 +20,8 @@ namespace stbox
     public class receiver
     {
         public string target = "127.0.0.1";
-        public string model = "ZY stand-in receiver";
-        public int swversion = 300;
+        private string model = "ZY stand-in receiver";
+        private int swversion = 300;
         public List<string> log = new List<string>();
 
         // SatName, SatNo, SatAngle, SatDir
@@ -51,7 +51,6 @@ namespace stbox
         private static readonly string[] locks = { "1", "0", "1", "0", "0" };
 
         private TcpListener control, rtsp;
-        private volatile bool stopping;
         private int sessions;
 
         public static void Main(string[] args)
@@ -74,13 +73,6 @@ namespace stbox
             run(notify);
         }
 
-        public void Stop()
-        {
-            stopping = true;
-            control.Stop();
-            rtsp.Stop();
-        }
-
         private void print(string line)
         {
             lock (log)
@@ -97,23 +89,19 @@ namespace stbox
 
         private void accept(TcpListener listener, Action<Socket> serve)
         {
-            try
+            while (true)
             {
-                while (!stopping)
+                Socket s = listener.AcceptSocket();
+                run(() =>
                 {
-                    Socket s = listener.AcceptSocket();
-                    run(() =>
+                    try
                     {
-                        try
-                        {
-                            serve(s);
-                        }
-                        catch (Exception) { }
-                        s.Close();
-                    });
-                }
+                        serve(s);
+                    }
+                    catch (SocketException) { }
+                    s.Close();
+                });
             }
-            catch (SocketException) { }
         }
 
         /// <summary>
@@ -126,7 +114,7 @@ namespace stbox
                 "Location: http://" + target + "/description.xml\r\nNT: upnp:rootdevice\r\nNTS: ssdp:alive\r\n" +
                 "SERVER: Linux/3.x UPnP/1.1 NFLC/1.0 DLNADOC/1.50\r\nUSN: uuid:zy-stand-in::upnp:rootdevice\r\n\r\n";
             byte[] notice = Encoding.ASCII.GetBytes(ssdp);
-            while (!stopping)
+            while (true)
             {
                 byte[] a = announcement();
                 try
@@ -137,13 +125,12 @@ namespace stbox
                 catch (SocketException) { }
                 Thread.Sleep(1000);
             }
-            udp.Close();
         }
 
         /// <summary>
         /// The 108-byte announcement, scrambled: reversed, each byte XORed with 0x5B.
         /// </summary>
-        public byte[] announcement()
+        private byte[] announcement()
         {
             byte[] a = new byte[108];
             Encoding.ASCII.GetBytes("39WwijOog54a").CopyTo(a, 0);
@@ -222,7 +209,7 @@ namespace stbox
         /// <summary>
         /// The answer to one request, built from the request.
         /// </summary>
-        public byte[] answer(string xml)
+        private byte[] answer(string xml)
         {
             int request = Convert.ToInt32(Regex.Match(xml, "request=\"(\\d+)\"").Groups[1].Value);
             string body = "";
