@@ -27,8 +27,30 @@ namespace ZY_viewer.Tests
             started = true;
             if (fresh)
                 freshdata();
-            form = new mainform();
+            try
+            {
+                form = new mainform();
+            }
+            catch (TypeInitializationException e)
+            {
+                throw new InvalidOperationException(nodisplay() + e.GetBaseException().Message);
+            }
             form.Show();
+        }
+
+        /// <summary>
+        /// What the display looked like when Windows Forms could not open it.
+        /// </summary>
+        private static string nodisplay()
+        {
+            string display = Environment.GetEnvironmentVariable("DISPLAY") ?? "";
+            string socket = "/tmp/.X11-unix/X" + display.TrimStart(':').Split('.')[0];
+            string[] xvfb = Directory.GetDirectories("/proc").Where(p =>
+            {
+                try { return File.ReadAllText(p + "/comm").Trim() == "Xvfb"; }
+                catch (Exception) { return false; }
+            }).Select(Path.GetFileName).ToArray();
+            return "DISPLAY=" + display + ", " + socket + (File.Exists(socket) ? " is there" : " is missing") + ", Xvfb pids: " + string.Join(" ", xvfb) + ". ";
         }
 
         public static void insidenetns()
