@@ -698,10 +698,8 @@ namespace ZY_viewer
                         prog.current_epg_time = Convert.ToInt16(In.ReadLine());
                         prog.validnum = Convert.ToInt16(In.ReadLine());
 
-                        // These two lines hold start and end time and are passed over, so loaded
-                        // entries keep default times.
-                        In.ReadLine();
-                        In.ReadLine();
+                        prog.starttime = Convert.ToDateTime(In.ReadLine());
+                        prog.endtime = Convert.ToDateTime(In.ReadLine());
                         prog.agerating = Convert.ToInt16(In.ReadLine());
                         prog.timertype = Convert.ToInt16(In.ReadLine());
                         prog.totallanguage = Convert.ToInt16(In.ReadLine());

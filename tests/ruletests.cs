@@ -99,6 +99,8 @@ namespace ZY_viewer.Tests
             Assert.Equal("00000000100101", ev.progno);
             Assert.Equal("Late news", ev.title);
             Assert.Equal("News of the day.", ev.desc);
+            Assert.Equal(DateTime.Today.AddHours(20).AddMinutes(45), ev.starttime);
+            Assert.Equal(DateTime.Today.AddHours(21).AddMinutes(30), ev.endtime);
         }
     }
 
