@@ -146,20 +146,19 @@ namespace ZY_viewer
                             {
 
                                 // Session id is taken as the text between "Session: " and the
-                                // following Date header, so it depends on that header order in the
-                                // SETUP reply.
+                                // end of its line, whatever the order of the headers.
                                 int i1 = state.antwort.IndexOf("Session: ");
-                                int i2 = state.antwort.IndexOf("\r\nDate: ");
+                                int i2 = state.antwort.IndexOf("\r\n", i1);
 
                                 // 9 is the length of "Session: ", so the value starts right after
                                 // the header name.
                                 state.sessionid = state.antwort.Substring(i1 + 9, i2 - i1 - 9);
 
                                 i1 = state.antwort.IndexOf("com.ses.streamID: ");
-                                i2 = state.antwort.IndexOf("\r\nTransport: ");
+                                i2 = state.antwort.IndexOf("\r\n", i1);
 
                                 // 18 is the length of "com.ses.streamID: "; the id lies between
-                                // that and the Transport header.
+                                // that and the end of its line.
                                 state.streamid = state.antwort.Substring(i1 + 18, i2 - i1 - 18);
                                 // Moving to 2 makes the control loop send PLAY on its next pass.
                                 state.status = 2;
@@ -241,6 +240,7 @@ namespace ZY_viewer
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                tcp.Close();
             }
         }
 

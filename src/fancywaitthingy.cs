@@ -75,6 +75,10 @@ namespace ZY_viewer
         /// </summary>
         public static void CloseForm()
         {
+            // Invoke needs the window handle, which the splash thread may not have made yet.
+            while (!splashForm.IsHandleCreated)
+                System.Threading.Thread.Sleep(10);
+
             //we need to invoke the method as the thread we want to
             //close is not our thread
             splashForm.Invoke(new CloseDelegate(CloseFormInternal));

@@ -223,6 +223,7 @@ namespace ZY_viewer
 
 									state.bufferptr = state.bufferptr - j;
 									restart = true;
+									break;
 								}
 							}
 						}
@@ -244,7 +245,7 @@ namespace ZY_viewer
 
 							data.istcp = true;
 							data.remoteEP = state.e;
-							data.paket = gstools.Decompress(data.paket);
+							data.paket = gstools.Decompress(data.paket) ?? new byte[0];
 							if (data.paket.Count() > 50)
 							{
 								data.command = state.currentcommand;

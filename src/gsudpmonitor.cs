@@ -53,6 +53,9 @@ namespace ZY_viewer
             catch (ObjectDisposedException)
             { // UDP-Soket wird in Methode RequestStop() destoryed
             }
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.Interrupted)
+            { // Mono reports the same close as an interrupted receive
+            }
         }
         
         public void DoWork()

@@ -54,19 +54,7 @@ namespace ZY_viewer
             fancywaitthingy.ShowSplashScreen();
             data = new stboxdata();
             data.LoadFromFileEPG();
-            // The wait window can be closed once its own thread has created its handle.
-            while (true)
-            {
-                try
-                {
-                    fancywaitthingy.CloseForm();
-                    break;
-                }
-                catch (InvalidOperationException)
-                {
-                    Thread.Sleep(10);
-                }
-            }
+            fancywaitthingy.CloseForm();
 
             cbliststyle.SelectedIndex = 0;
             cbplayer.SelectedIndex = 0;

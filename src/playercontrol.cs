@@ -16,7 +16,7 @@ namespace ZY_viewer
         /// %% is replaced with the stream parameter by hndlcmdline.
         /// </summary>
         private const String smplayercmdline  //mplayer wird per commandline parameter übergeben
-            = "%% -nocorrect-pts -mc 10 −really−quiet -framedrop -nocache -autosync 30";
+            = "%% -nocorrect-pts -mc 10 -really-quiet -framedrop -nocache -autosync 30";
 
         Process playerProcess;
 
@@ -36,6 +36,7 @@ namespace ZY_viewer
                     Console.WriteLine("This is not bad. Process does not exist. Window closed?");
                     Console.WriteLine(e.ToString());
                 }
+                playerProcess.Dispose();
                 playerProcess = null;
 
                 // smplayer mplayer weiter laufen
@@ -49,10 +50,18 @@ namespace ZY_viewer
                         {
                             // Kills only mplayer processes started from the SMPlayer folder,
                             // leaving other mplayer copies running.
-                            if (pp.Modules[0].FileName.Equals(smplayercoprozessmplayer))
+                            try
                             {
-                                pp.Kill();
+                                if (pp.Modules[0].FileName.Equals(smplayercoprozessmplayer))
+                                {
+                                    pp.Kill();
+                                }
                             }
+                            catch (Exception e)
+                            {
+                                Console.WriteLine(e.ToString());
+                            }
+                            pp.Dispose();
                         }
 
                     }

@@ -88,7 +88,8 @@ namespace ZY_viewer
 		{
 			try
 			{
-				return Convert.ToInt32("0" + this.ReadString());
+				string s = this.ReadString();
+				return Convert.ToInt32(s.StartsWith("-") ? s : "0" + s);
 			}
 			catch (Exception e)
 			{
@@ -101,7 +102,8 @@ namespace ZY_viewer
 		{
 			try
 			{
-				return Convert.ToInt16("0" + this.ReadString());
+				string s = this.ReadString();
+				return Convert.ToInt16(s.StartsWith("-") ? s : "0" + s);
 			}
 			catch (Exception e)
 			{

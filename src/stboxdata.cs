@@ -779,6 +779,7 @@ namespace ZY_viewer
             FileInfo fi = new FileInfo("C:\\Users\\someuser\\Desktop\\Cryptobox 650HD\\formatted xml\\epg2.txt");
             long filesize = fi.Length;
             byte[] data = BR.ReadBytes((Int32)filesize);
+            BR.Close();
             HandlebySignatur(data);
             SaveToFileEPG();
         }

@@ -72,6 +72,7 @@ namespace ZY_viewer
                 c.BeginReceive(new AsyncCallback(DataReceived), ar.AsyncState);
             }
             catch (ObjectDisposedException) { }
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.Interrupted) { } // Mono's form of the same close
 		}
 
         public void DoWork()
@@ -103,6 +104,8 @@ namespace ZY_viewer
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                if (this.udp != null)
+                    this.udp.Close();
                 this._shouldStop = true;
             }
         }

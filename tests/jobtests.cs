@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -25,6 +26,10 @@ namespace ZY_viewer.Tests
                 Assert.Matches(@"^ZY viewer \d+\.\d+$", v.form.Text);
                 Assert.Equal(new[] { "Saved One" }, v.names());
             }
+            // Closed at once, before its thread has made the window.
+            fancywaitthingy.MakeSplashScreen(Point.Empty, new Size(800, 600));
+            fancywaitthingy.ShowSplashScreen();
+            fancywaitthingy.CloseForm();
         }
 
         [Fact]

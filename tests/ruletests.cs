@@ -183,7 +183,7 @@ namespace ZY_viewer.Tests
         }
 
         [Fact]
-        public void tcp_cuts_an_announcement_at_its_magic_and_joins_a_frame_split_over_two_reads()
+        public void tcp_cuts_announcements_at_their_magic_joins_a_split_frame_and_goes_on_past_a_bad_one()
         {
             viewer.insidenetns();
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
@@ -204,23 +204,33 @@ namespace ZY_viewer.Tests
             s.Send(a);
             waitfor(() => r.dataqueuecontainer.bufferliste.Count == 1);
 
+            s.Send(a.Concat(a).Concat(a).ToArray());
+            waitfor(() => r.dataqueuecontainer.bufferliste.Count == 4);
+
             byte[] xml = Encoding.ASCII.GetBytes("<?xml version=\"1.0\" encoding=\"UTF-8\" ?><Command request=\"1\"><parm/></Command>");
             MemoryStream z = new MemoryStream();
             z.Write(new byte[] { 0x78, 0x9C }, 0, 2);
             using (DeflateStream d = new DeflateStream(z, CompressionMode.Compress, true))
                 d.Write(xml, 0, xml.Length);
+            byte[] bad = Encoding.ASCII.GetBytes("GCDH").Concat(BitConverter.GetBytes(5)).Concat(new byte[8]).Concat(new byte[] { 0x78, 0x9C, 0xFF, 0xFF, 0xFF }).ToArray();
+            s.Send(bad);
+            waitfor(() => r.dataqueuecontainer.bufferliste.Count == 5);
             byte[] frame = Encoding.ASCII.GetBytes("GCDH").Concat(BitConverter.GetBytes((int)z.Length)).Concat(new byte[8]).Concat(z.ToArray()).ToArray();
             s.Send(frame.Take(20).ToArray());
             Thread.Sleep(200);
             s.Send(frame.Skip(20).ToArray());
-            waitfor(() => r.dataqueuecontainer.bufferliste.Count == 2);
+            waitfor(() => r.dataqueuecontainer.bufferliste.Count == 6);
             r.RequestStop();
             l.Stop();
 
-            gsdata announcement = r.dataqueuecontainer.bufferliste[0];
-            Assert.True(announcement.hasbeenscrambled);
-            Assert.Equal(GlobalConstantValue.protoMagicStr, Encoding.ASCII.GetString(announcement.paket, 0, 12));
-            gsdata answer = r.dataqueuecontainer.bufferliste[1];
+            foreach (gsdata announcement in r.dataqueuecontainer.bufferliste.Take(4))
+            {
+                Assert.True(announcement.hasbeenscrambled);
+                Assert.Equal(GlobalConstantValue.protoMagicStr, Encoding.ASCII.GetString(announcement.paket, 0, 12));
+            }
+            Assert.Empty(r.dataqueuecontainer.bufferliste[4].paket);
+            Assert.Equal(-1, r.dataqueuecontainer.bufferliste[4].command);
+            gsdata answer = r.dataqueuecontainer.bufferliste[5];
             Assert.Equal(xml, answer.paket);
             Assert.Equal(1, answer.command);
         }
@@ -231,18 +241,24 @@ namespace ZY_viewer.Tests
             viewer.insidenetns();
             TcpListener l = new TcpListener(IPAddress.Parse("127.0.0.2"), 554);
             l.Start();
-            RTSPClientThread c = new RTSPClientThread();
-            c.sendername = "127.0.0.2";
-            c.url = "rtsp://127.0.0.2:554/?freq=1";
-            new Thread(c.DoWork) { IsBackground = true }.Start();
-            Socket s = l.AcceptSocket();
-            Assert.StartsWith("SETUP rtsp://127.0.0.2:554/?freq=1 RTSP/1.0\r\nCSeq: 0\r\n", read(s, "\r\n\r\n"));
-            s.Send(Encoding.ASCII.GetBytes("RTSP/1.0 200 OK\r\nCSeq: 0\r\nSession: 5A5A0001\r\nDate: Mon, 14 Dec 2026 20:00:00 GMT\r\n" +
-                "com.ses.streamID: 42\r\nTransport: RTP/AVP;unicast;client_port=10022-10023\r\n\r\n"));
-            Assert.StartsWith("PLAY rtsp://127.0.0.2:554/stream=42 RTSP/1.0\r\nCSeq: 1\r\nSession: 5A5A0001\r\n", read(s, "\r\n\r\n"));
-            Assert.Equal("5A5A0001", c.state.sessionid);
-            Assert.Equal("42", c.state.streamid);
-            c.RequestStop();
+            // The receiver's order, then another one without a Date header.
+            foreach (string headers in new[] {
+                "Session: 5A5A0001\r\nDate: Mon, 14 Dec 2026 20:00:00 GMT\r\ncom.ses.streamID: 42\r\nTransport: RTP/AVP;unicast;client_port=10022-10023\r\n",
+                "Transport: RTP/AVP;unicast;client_port=10022-10023\r\ncom.ses.streamID: 42\r\nSession: 5A5A0001\r\n" })
+            {
+                RTSPClientThread c = new RTSPClientThread();
+                c.sendername = "127.0.0.2";
+                c.url = "rtsp://127.0.0.2:554/?freq=1";
+                new Thread(c.DoWork) { IsBackground = true }.Start();
+                Socket s = l.AcceptSocket();
+                s.ReceiveTimeout = 5000;
+                Assert.StartsWith("SETUP rtsp://127.0.0.2:554/?freq=1 RTSP/1.0\r\nCSeq: 0\r\n", read(s, "\r\n\r\n"));
+                s.Send(Encoding.ASCII.GetBytes("RTSP/1.0 200 OK\r\nCSeq: 0\r\n" + headers + "\r\n"));
+                Assert.StartsWith("PLAY rtsp://127.0.0.2:554/stream=42 RTSP/1.0\r\nCSeq: 1\r\nSession: 5A5A0001\r\n", read(s, "\r\n\r\n"));
+                Assert.Equal("5A5A0001", c.state.sessionid);
+                Assert.Equal("42", c.state.streamid);
+                c.RequestStop();
+            }
             l.Stop();
         }
     }
