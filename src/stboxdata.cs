@@ -178,14 +178,14 @@ namespace ZY_viewer
             }
         }
         /// <summary>
-        /// Values outside the Int32 range yield 0. So do negative ones, such as "-5", which becomes
-        /// "0-5".
+        /// Values outside the Int32 range yield 0.
         /// </summary>
         private long fetchint32(XmlTextReader reader)
         {
             try
             {
-                return Convert.ToInt32("0" + fetchstring(reader));  // need this because Convert.ToInt32("") fails
+                string s = fetchstring(reader);
+                return Convert.ToInt32(s.StartsWith("-") ? s : "0" + s);  // need this because Convert.ToInt32("") fails
             }
             catch (Exception ex)
             {
@@ -200,7 +200,8 @@ namespace ZY_viewer
         {
             try
             {
-                return Convert.ToInt16("0" + fetchstring(reader));
+                string s = fetchstring(reader);
+                return Convert.ToInt16(s.StartsWith("-") ? s : "0" + s);
             }
             catch (Exception ex)
             {
