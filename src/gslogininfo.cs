@@ -40,26 +40,26 @@ namespace ZY_viewer
 		public gslogininfo(byte[] buffer)
 		{
 
-			this.stb_sn = new byte[8];
-			this.stb_cpu_chip_id = new byte[8];
-			this.stb_flash_id = new byte[8];
-			this.reserved_1 = new byte[3];
-			this.reserved_3 = new byte[20];
+			this.stb_sn = new byte[G_MS_BROADCAST_INFO_SN_LEN];
+			this.stb_cpu_chip_id = new byte[G_MS_MAX_CHIP_LEN];
+			this.stb_flash_id = new byte[G_MS_MAX_CHIP_LEN];
+			this.reserved_1 = new byte[G_MS_RESERVED1_LEN];
+			this.reserved_3 = new byte[G_MS_RESERVED3_LEN];
 
-			this.magic_code = Encoding.ASCII.GetString(buffer, 0, 12);
+			this.magic_code = Encoding.ASCII.GetString(buffer, 0, GlobalConstantValue.protoMagicLen);
 
 
 			int offset = 20;
 
 			int mNameLen;
-			for (mNameLen = 0; mNameLen < 32 && buffer[mNameLen + offset] != 0xa; mNameLen++) ;
+			for (mNameLen = 0; mNameLen < G_MS_MAX_MODEL_STRING_LENGTH && buffer[mNameLen + offset] != 0xa; mNameLen++) ;
 			this.model_name = Encoding.ASCII.GetString(buffer, offset, mNameLen);
-			offset = offset + 32; // G_MS_MAX_MODEL_STRING_LENGTH;
+			offset = offset + G_MS_MAX_MODEL_STRING_LENGTH;
 
 			Array.Copy(buffer, offset, this.stb_cpu_chip_id, 0, gslogininfo.G_MS_MAX_CHIP_LEN);
-			offset = offset + 8;
+			offset = offset + G_MS_MAX_CHIP_LEN;
 			Array.Copy(buffer, offset, this.stb_flash_id, 0, gslogininfo.G_MS_MAX_CHIP_LEN);
-			offset = offset + 8;
+			offset = offset + G_MS_MAX_CHIP_LEN;
 			offset = offset + 4;
 			this.platform_id = buffer[offset];
 			offset = offset + 1;
@@ -79,7 +79,7 @@ namespace ZY_viewer
 			this.is_current_stb_connected_by_mobile = buffer[offset] & 1;
 			this.model_name = this.model_name + " FW 1.0" + this.platform_id + "." +this.sw_version + " (" + this.is_current_stb_connected_by_mobile + ")";
 			offset = offset + 4;
-			offset = offset + 20;
+			offset = offset + G_MS_RESERVED3_LEN;
 		}
 	}
 }
