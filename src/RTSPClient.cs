@@ -79,12 +79,12 @@ namespace ZY_viewer
         private void SendOptions()
         {
             tcp.Send(gstools.GetBytes("OPTIONS * RTSP/1.0"));
-            tcp.Send(gstools.GetBytes("\r\n"));
+            tcp.Send(crlf);
             tcp.Send(gstools.GetBytes("CSeq: " + state.CSeq));
-            tcp.Send(gstools.GetBytes("\r\n"));
+            tcp.Send(crlf);
             tcp.Send(gstools.GetBytes("Session: " + state.sessionid));
-            tcp.Send(gstools.GetBytes("\r\n"));
-            tcp.Send(gstools.GetBytes("\r\n"));
+            tcp.Send(crlf);
+            tcp.Send(crlf);
             // Each request needs a new sequence number; this counter is shared with TEARDOWN.
             state.CSeq++;
         }
@@ -92,14 +92,14 @@ namespace ZY_viewer
         private void SendTeardown()
         {
             tcp.Send(gstools.GetBytes("TEARDOWN " + url + " RTSP/1.0"));
-            tcp.Send(gstools.GetBytes("\r\n"));
+            tcp.Send(crlf);
             tcp.Send(gstools.GetBytes("CSeq: " + state.CSeq));
-            tcp.Send(gstools.GetBytes("\r\n"));
+            tcp.Send(crlf);
             tcp.Send(gstools.GetBytes("Session: " + state.sessionid));
-            tcp.Send(gstools.GetBytes("\r\n"));
+            tcp.Send(crlf);
             tcp.Send(gstools.GetBytes("Connection: close"));
-            tcp.Send(gstools.GetBytes("\r\n"));
-            tcp.Send(gstools.GetBytes("\r\n"));
+            tcp.Send(crlf);
+            tcp.Send(crlf);
             state.CSeq++;
         }
 
@@ -112,7 +112,6 @@ namespace ZY_viewer
             // Retrieve the state object and the handler socket
             // from the asynchronous state object.
             RTSPClientThreadState state = (RTSPClientThreadState)ar.AsyncState;
-            IPEndPoint e = new IPEndPoint(IPAddress.Any, 0);
 
             try
             {
@@ -124,13 +123,13 @@ namespace ZY_viewer
                     if (bytesRead > 0)
                     {
                         // There  might be more data, so store the data received so far. 
-                        byte[] xxx = new byte[bytesRead];
+                        byte[] received = new byte[bytesRead];
                         for (int i = 0; i < bytesRead; i++)
                         {
-                            xxx[i] = state.buffer[i];
+                            received[i] = state.buffer[i];
                         }
 
-                        state.antwort = state.antwort + gstools.GetString(xxx);
+                        state.antwort = state.antwort + gstools.GetString(received);
 
                         // A reply counts as complete only when the blank line ending the headers
                         // has arrived; until then pieces are appended.
@@ -179,9 +178,9 @@ namespace ZY_viewer
                      }
                 }
             }
-            catch (Exception eee)
+            catch (Exception e)
             {
-                Console.WriteLine(eee.ToString());
+                Console.WriteLine(e.ToString());
             }
         }
 
