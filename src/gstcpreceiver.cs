@@ -75,15 +75,15 @@ namespace ZY_viewer
 
 		private void sendSocketToStb(byte[] buffer, int offset, int dataLength, int commandType, string fname = "")
 		{
-			string str1 = gstools.GetString(subBytes(buffer, offset, dataLength));
-			int num1 = MAX_DATA_LENGTH_BIT - (dataLength + "").Count();
-			string pre = "";
-			for (int i = 0; i < num1; i++)
+			string body = gstools.GetString(subBytes(buffer, offset, dataLength));
+			int zerocount = MAX_DATA_LENGTH_BIT - (dataLength + "").Count();
+			string zeros = "";
+			for (int i = 0; i < zerocount; i++)
 			{
-				pre += "0";
+				zeros += "0";
 			}
-			string str2 = this.SOCKET_HEADER_START_FLAG + pre + dataLength + this.SOCKET_HEADER_END_FLAG + str1;
-			byte[] bytes = gstools.GetBytes(str2);
+			string message = this.SOCKET_HEADER_START_FLAG + zeros + dataLength + this.SOCKET_HEADER_END_FLAG + body;
+			byte[] bytes = gstools.GetBytes(message);
 
 			mSystemTimeToSendData = DateTime.Now.Ticks;
 			mCommandType = commandType;
@@ -147,7 +147,6 @@ namespace ZY_viewer
 				gstcpStateCallbackdata state = (gstcpStateCallbackdata)ar.AsyncState;
 				if (state.magic == null)
 				{
-					state.magic = new byte[GlobalConstantValue.protoMagicStr.Count()];
 					state.magic = Encoding.ASCII.GetBytes(GlobalConstantValue.protoMagicStr);
 
 					gstools.decode(state.magic, state.magic.Count());
@@ -155,7 +154,6 @@ namespace ZY_viewer
 
 				if (state.GCDH == null)
 				{
-					state.GCDH = new byte[GlobalConstantValue.protoDataStr.Count()];
 					state.GCDH = Encoding.ASCII.GetBytes(GlobalConstantValue.protoDataStr);
 				}
 
@@ -207,7 +205,7 @@ namespace ZY_viewer
 
 									if (j == 108)
 									{
-										ZY_viewer.gstools.decode(data.paket, 108);
+										gstools.decode(data.paket, 108);
 										data.hasbeenscrambled = true;
 									}
 
@@ -233,14 +231,14 @@ namespace ZY_viewer
 					{
 						int datalen = state.data[7] << 24 | state.data[6] << 16 | state.data[5] << 8 | state.data[4];
 
-						if (datalen >= 0 && state.bufferptr - ZY_viewer.GlobalConstantValue.protoMagicLen - ZY_viewer.GlobalConstantValue.protoDataLen >= datalen)
+						if (datalen >= 0 && state.bufferptr - GlobalConstantValue.protoMagicLen - GlobalConstantValue.protoDataLen >= datalen)
 						{
 
-							ZY_viewer.gsdata data = new ZY_viewer.gsdata();
+							gsdata data = new gsdata();
 							data.paket = new byte[datalen];
 							for (int k = 0; k < datalen; k++)
 							{
-								data.paket[k] = state.data[k + ZY_viewer.GlobalConstantValue.protoMagicLen + ZY_viewer.GlobalConstantValue.protoDataLen];
+								data.paket[k] = state.data[k + GlobalConstantValue.protoMagicLen + GlobalConstantValue.protoDataLen];
 							}
 
 							data.istcp = true;
@@ -256,7 +254,7 @@ namespace ZY_viewer
 							}
 
 							// Puffer sichern, alle Daten ab j verschieben
-							int j = ZY_viewer.GlobalConstantValue.protoMagicLen + ZY_viewer.GlobalConstantValue.protoDataLen + datalen;
+							int j = GlobalConstantValue.protoMagicLen + GlobalConstantValue.protoDataLen + datalen;
 							for (int k = j; k < state.bufferptr; k++)
 							{
 								state.data[k - j] = state.data[k];
