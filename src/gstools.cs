@@ -65,15 +65,11 @@ namespace ZY_viewer
         /// </summary>
         public static string UTF8toASCII(string text)
         {
-            Encoding utf8 = Encoding.UTF8;
-
-            byte[] utfBytes = utf8.GetBytes(text);
+            byte[] utfBytes = Encoding.UTF8.GetBytes(text);
 
             byte[] asciiBytes = Encoding.Convert(Encoding.UTF8, Encoding.ASCII, utfBytes);
 
-            Encoding code = Encoding.ASCII;
-
-            return code.GetString(asciiBytes);
+            return Encoding.ASCII.GetString(asciiBytes);
         }
 
         /// <summary>
@@ -111,7 +107,7 @@ namespace ZY_viewer
             {
                 Console.WriteLine(ex.ToString());
                 return null;
-            };
+            }
         }
 
         public static byte[] GetBytes(string str)
@@ -125,12 +121,9 @@ namespace ZY_viewer
         }
         public static string FloatToStringPkt(float flt)
         {
-            string result;
-
             // Convert.ToString uses the current culture, where 0.35 may read "0,35". The comma is
             // turned into a dot for the address.
-            result = Convert.ToString(flt);
-            return result.Replace(",", ".").ToString();
+            return Convert.ToString(flt).Replace(",", ".");
         }
         // https://stackoverflow.com/questions/1600962/displaying-the-build-date
         public static string RetrieveLinkerTimestamp()

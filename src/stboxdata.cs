@@ -116,7 +116,6 @@ namespace ZY_viewer
         {
             long tpindex;
             stboxchanneldata sit;
-            string result;
 
             // The first nine characters of ProgramId are the transponder index, and characters 9
             // to 13 are the programme number. For example, "00000001200007" gives TpIndex 12 and
@@ -125,13 +124,13 @@ namespace ZY_viewer
             sit = channels.Find(x => (x.TpIndex == tpindex));
             // RollOff is in hundredths: 35 becomes 0.35 and is written "0.35" even where the
             // culture uses a decimal comma. An empty SubPid is sent as 0.
-            result = "rtsp://" + stboxadresse + ":554/" +
+            return "rtsp://" + stboxadresse + ":554/" +
             "?alisatid=" + GetSatSubStringByPrgoramId(prg) +
                 "&freq=" + sit.Freq +
                 "&pol=" + sit.Pol +
                 "&msys=" + (prg.ModulationSystem == 0 ? "dvbs" : "dvbs2") +
                 "&mtype=" + (prg.ModulationType == 0 ? "qpsk" : "8psk") +
-                "&ro=" + gstools.FloatToStringPkt(((float)(prg.RollOff) / 100f)) +
+                "&ro=" + gstools.FloatToStringPkt(prg.RollOff / 100f) +
                 "&plts=" + (prg.PilotTones == 0 ? "off" : "on") +
                 "&sr=" + sit.SystemRate +
                 "&fec=" + sit.Fec +
@@ -143,7 +142,6 @@ namespace ZY_viewer
                 "&pmt=" + prg.PmtPid +
                 "&prognumber=" + GetProgSubStringByPrgoramId(prg) +       // prog_index
                 "&pids=" + prg.VideoPid + "," + prg.AudioPid + "," + prg.TtxPid + "," + (prg.SubPid == "" ? "0" : prg.SubPid) + "," + prg.PmtPid;
-            return result;
         }
 
         void testurlcode()
@@ -476,7 +474,7 @@ namespace ZY_viewer
                         prog.current_epg_time = c_simpleReader.ReadInt16();
                         break;
                     case "prog_day_epg":
-                        c_simpleReader.ReadString(); ;
+                        c_simpleReader.ReadString();
                         continue;
                     case "event_valid_num":
                         eventvalid.validnum = c_simpleReader.ReadInt32();
@@ -552,7 +550,7 @@ namespace ZY_viewer
         {
             // Inputs under 70 bytes give -1. Any longer input gives 1, whether or not a signature
             // matched.
-            if (xml == null || xml.Where(x => true).Count() < 70)
+            if (xml == null || xml.Length < 70)
                 return -1;
 
             byte[] header = new byte[70];
@@ -560,7 +558,7 @@ namespace ZY_viewer
             // input only bytes 39 to 79 are copied, and header positions 41 to 69 stay zero.
             for (int i = 0; i < 70; i++)
             {
-                if (i + 39 >= xml.Where(x => true).Count())
+                if (i + 39 >= xml.Length)
                     break;
                 header[i] = xml[i + 39];
             }

@@ -62,9 +62,7 @@ namespace ZY_viewer
             long tpindex = Convert.ToInt32(ProgramId.Substring(0, 9));
            // Convert.ToInt32() ist nur Quick & Dirty, deshalb ja auch (0,9)
 
-            stboxchanneldata tp = channels.Find(x => x.TpIndex == tpindex);
-
-            return tp;
+            return channels.Find(x => x.TpIndex == tpindex);
         }
 
         /// <summary>
