@@ -17,9 +17,9 @@ namespace ZY_viewer
  /******************************************************************
   * Original network ID and transport stream ID
   *****************************************************************/
-        public String orginalnetid;
+        public String originalnetid;
         /// <summary>
-        /// Together with orginalnetid this identifies the transport stream carrying the programme.
+        /// Together with originalnetid this identifies the transport stream carrying the programme.
         /// </summary>
         public String transportstream;
  /******************************************************************

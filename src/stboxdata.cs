@@ -32,7 +32,7 @@ namespace ZY_viewer
             programs = new List<stboxprogram>();
             display = new List<stboxprogram>();
             epg = new List<stboxEPG>();
-            // Loading here, before any receiver answer, is what lets buildsatpgrogram find saved
+            // Loading here, before any receiver answer, is what lets buildsatprogram find saved
             // entries and keep their favourite flags.
             LoadFromFileProgram();
         }
@@ -83,7 +83,7 @@ namespace ZY_viewer
         /// Needs at least 14 characters. A shorter ProgramId makes Substring throw, and "failed11"
         /// ends up in the address.
         /// </summary>
-        private string GetProgSubStringByPrgoramId(stboxprogram prg)
+        private string GetProgSubStringByProgramId(stboxprogram prg)
         {
             try
             {
@@ -96,7 +96,7 @@ namespace ZY_viewer
             }
         }
 
-        private string GetSatSubStringByPrgoramId(stboxprogram prg)
+        private string GetSatSubStringByProgramId(stboxprogram prg)
         {
             stboxchanneldata sit;
             stboxsatdata ssd;
@@ -125,7 +125,7 @@ namespace ZY_viewer
             // RollOff is in hundredths: 35 becomes 0.35 and is written "0.35" even where the
             // culture uses a decimal comma. An empty SubPid is sent as 0.
             return "rtsp://" + stboxadresse + ":554/" +
-            "?alisatid=" + GetSatSubStringByPrgoramId(prg) +
+            "?alisatid=" + GetSatSubStringByProgramId(prg) +
                 "&freq=" + sit.Freq +
                 "&pol=" + sit.Pol +
                 "&msys=" + (prg.ModulationSystem == 0 ? "dvbs" : "dvbs2") +
@@ -140,7 +140,7 @@ namespace ZY_viewer
                 "&ttxpid=" + prg.TtxPid +
                 "&subtpid=" + (prg.SubPid == "" ? "0" : prg.SubPid) +
                 "&pmt=" + prg.PmtPid +
-                "&prognumber=" + GetProgSubStringByPrgoramId(prg) +       // prog_index
+                "&prognumber=" + GetProgSubStringByProgramId(prg) +       // prog_index
                 "&pids=" + prg.VideoPid + "," + prg.AudioPid + "," + prg.TtxPid + "," + (prg.SubPid == "" ? "0" : prg.SubPid) + "," + prg.PmtPid;
         }
 
@@ -207,7 +207,7 @@ namespace ZY_viewer
                 return 0;
             }
         }
-        public void buildsatpgrogram(byte[] xml)
+        public void buildsatprogram(byte[] xml)
         {
             MemoryStream src_is = new MemoryStream(xml);
             XmlTextReader src_parse = new XmlTextReader(src_is);
@@ -462,7 +462,7 @@ namespace ZY_viewer
                         prog.progno = c_simpleReader.ReadString();
                         break;
                     case "original_net_id":
-                        prog.orginalnetid = c_simpleReader.ReadString();
+                        prog.originalnetid = c_simpleReader.ReadString();
                         break;
                     case "transport_stream_id":
                         prog.transportstream = c_simpleReader.ReadString();
@@ -486,7 +486,7 @@ namespace ZY_viewer
                         if (stb_st == null)
                             break;
                         stb_st.progno = prog.progno;
-                        stb_st.orginalnetid = prog.orginalnetid;
+                        stb_st.originalnetid = prog.originalnetid;
                         stb_st.transportstream = prog.transportstream;
                         stb_st.todaydate = prog.todaydate;
                         stb_st.current_epg_time = prog.current_epg_time ;
@@ -568,7 +568,7 @@ namespace ZY_viewer
             // The checks run in this order, so a header holding several of these tags goes to the
             // first match.
             if (s.Contains("<ProgramId>"))
-                buildsatpgrogram(xml);
+                buildsatprogram(xml);
             else
             if (s.Contains("<TpIndex>"))
                 buildchanneldata(xml);
@@ -691,7 +691,7 @@ namespace ZY_viewer
                     {
                         stboxEPG prog = new stboxEPG();
                         prog.progno = progno;
-                        prog.orginalnetid = In.ReadLine();
+                        prog.originalnetid = In.ReadLine();
                         prog.transportstream = In.ReadLine();
                         prog.todaydate = Convert.ToInt16(In.ReadLine());
                         prog.current_epg_time = Convert.ToInt16(In.ReadLine());
@@ -738,7 +738,7 @@ namespace ZY_viewer
             {
                 stboxEPG prog = epg[i];
                 stream.WriteLine(prog.progno);
-                stream.WriteLine(prog.orginalnetid);
+                stream.WriteLine(prog.originalnetid);
                 stream.WriteLine(prog.transportstream);
                 stream.WriteLine(prog.todaydate);
                 stream.WriteLine(prog.current_epg_time);
