@@ -226,7 +226,7 @@ namespace ZY_viewer.Tests
             foreach (gsdata announcement in r.dataqueuecontainer.bufferliste.Take(4))
             {
                 Assert.True(announcement.hasbeenscrambled);
-                Assert.Equal(GlobalConstantValue.protoMagicStr, Encoding.ASCII.GetString(announcement.paket, 0, 12));
+                Assert.Equal(GlobalConstantValue.protoMagicStr, Encoding.ASCII.GetString(announcement.paket, 0, GlobalConstantValue.protoMagicLen));
             }
             Assert.Empty(r.dataqueuecontainer.bufferliste[4].paket);
             Assert.Equal(-1, r.dataqueuecontainer.bufferliste[4].command);
